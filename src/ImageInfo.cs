@@ -267,8 +267,8 @@ namespace WellaRel.SyncPics
     #region Save Members
 
     /// <summary>
-    /// Writes DateTaken, with the offset applied, back into the file by deleting it and writing a
-    /// new copy.
+    /// Writes DateTaken, with the offset applied, back into the file by writing a new copy beside
+    /// it, deleting it and moving the copy into its place.
     /// </summary>
     public void Save()
     {
@@ -299,11 +299,24 @@ namespace WellaRel.SyncPics
           }
           var encoder = new JpegBitmapEncoder();
           // Keeps the thumbnail and color contexts. The pixels are already in memory because of
-          // OnLoad, so the source file can be deleted before the stream is written.
+          // OnLoad, so the source file is not held open and can be deleted.
           encoder.Frames.Add(BitmapFrame.Create(frame, frame.Thumbnail, metadata, frame.ColorContexts));
+          // Writes the new copy before the original is deleted, so a failed write, for example on a
+          // full disk, leaves the original in place.
+          string tempPath = FileInfo.FullName + ".tmp";
+          try
+          {
+            using (Stream stream = File.Open(tempPath, FileMode.Create, FileAccess.ReadWrite))
+              encoder.Save(stream);
+          }
+          catch
+          {
+            File.Delete(tempPath);
+            throw;
+          }
           bool retry;
           // Repeats the delete for as long as the user answers Yes. Answering No returns with the
-          // original file still in place.
+          // original file still in place and the new copy removed.
           do
           {
             try
@@ -318,7 +331,10 @@ namespace WellaRel.SyncPics
                   Properties.Resources.CaptionQuestion, MessageBoxButton.YesNo, MessageBoxImage.Question) ==
                   MessageBoxResult.Yes;
               if (!retry)
+              {
+                File.Delete(tempPath);
                 return;
+              }
             }
             catch (UnauthorizedAccessException ex)
             {
@@ -327,12 +343,15 @@ namespace WellaRel.SyncPics
                   Properties.Resources.CaptionQuestion, MessageBoxButton.YesNo, MessageBoxImage.Question) ==
                   MessageBoxResult.Yes;
               if (!retry)
+              {
+                File.Delete(tempPath);
                 return;
+              }
             }
           } while (retry);
-          // CreateNew throws if another file appeared at this path after the delete.
-          using (Stream stream = File.Open(FileInfo.FullName, FileMode.CreateNew, FileAccess.ReadWrite))
-            encoder.Save(stream);
+          // Move throws if another file appeared at this path after the delete, and the new copy
+          // then stays at tempPath.
+          File.Move(tempPath, FileInfo.FullName);
         }
       }
     }
